@@ -55,6 +55,12 @@ namespace SelsaRo.U8.Framework
 		/// </summary>
 		private string version = "";
 	
+		static TransSqlScript()
+		{
+			//GB2312 needs the code-page encodings on .NET
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
+
 		public TransSqlScript()
 		{
 			
