@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Data;
 using System.Data.SqlClient;
 using ADODB;
@@ -205,8 +206,9 @@ namespace SelsaRo.U8.Framework
                 sb.Append("   c.colid AS ColumnID,");
                 sb.Append("   st.name AS TypeName,");
                 // syscolumns.length counts bytes, and nchar/nvarchar use two bytes per character,
-                // so the value is halved. For example, nvarchar(50) is stored as 100.
-                sb.Append("   CASE WHEN bt.name IN (N'nchar', N'nvarchar') THEN c.length/2 ELSE c.length END AS Length,");
+                // so the value is halved. For example, nvarchar(50) is stored as 100. (max) is
+                // stored as -1 and kept.
+                sb.Append("   CASE WHEN bt.name IN (N'nchar', N'nvarchar') AND c.length > 0 THEN c.length/2 ELSE c.length END AS Length,");
                 sb.Append("   ColumnProperty(c.id, c.name, N'Precision') AS [Precision], ");
                 sb.Append("   ColumnProperty(c.id, c.name, N'Scale') AS Scale, ");
                 sb.Append("   CONVERT(bit, ColumnProperty(c.id, c.name, N'IsIdentity')) AS [Identity], ");
@@ -419,12 +421,12 @@ namespace SelsaRo.U8.Framework
 			if(!IsDefaultCnst)
 			{
 				// Bound default text is a full CREATE DEFAULT statement, so only the expression
-				// after the last "as " is kept. For example, "create default d1 as 0" gives "0". A
-				// match at index 0 is ignored.
-				int nIndex = defaultVal.ToLower().LastIndexOf("as ");
-				if (nIndex > 0)
+				// after the first "as" between blanks or line breaks is kept. For example,
+				// "create default d1 as 0" gives "0".
+				Match match = Regex.Match(defaultVal, @"\sas\s", RegexOptions.IgnoreCase);
+				if (match.Success)
 				{
-					defaultVal = defaultVal.Substring(nIndex + 3);
+					defaultVal = defaultVal.Substring(match.Index + match.Length);
 				}
 			}
 
@@ -490,10 +492,14 @@ namespace SelsaRo.U8.Framework
 			string str = Rst.Fields["TypeName"].Value.ToString();
 			sb.Append(str);
 			sb.Append(" (");
-			// A length of 0 is replaced with 50 so the DDL is still valid.
+			// A length of 0 is replaced with 50 so the DDL is still valid. -1 is (max).
 			if(Convert.ToInt32(Rst.Fields["Length"].Value.ToString()) == 0)
 			{
 				sb.Append("50");
+			}
+			else if(Convert.ToInt32(Rst.Fields["Length"].Value.ToString()) == -1)
+			{
+				sb.Append("max");
 			}
 			else
 			{

@@ -83,6 +83,9 @@ namespace SelsaRo.U8.Framework
         public bool PreTransFile(string FileName, out string sErrMsg)
 		{
 			sErrMsg = "";
+			string temp = "";
+			StreamWriter swr = null;
+			StreamReader sw = null;
 
 			try
 			{
@@ -93,15 +96,15 @@ namespace SelsaRo.U8.Framework
 				}
 
 				//temp is a bcpTemp file name
-				string temp = "bcpTemp" + GetGUID() + ".sql";
+				temp = "bcpTemp" + GetGUID() + ".sql";
 				//if there is temp, delete it.
 				if(File.Exists(temp))
 				{
 					File.Delete(temp);
 				}
 					
-				StreamWriter swr = new StreamWriter(temp, true, System.Text.Encoding.GetEncoding("GB2312"));
-				StreamReader sw = new StreamReader(FileName, System.Text.Encoding.GetEncoding("GB2312"));
+				swr = new StreamWriter(temp, true, System.Text.Encoding.GetEncoding("GB2312"));
+				sw = new StreamReader(FileName, System.Text.Encoding.GetEncoding("GB2312"));
 
 				int iTableName;
 				int iFileName;
@@ -155,6 +158,16 @@ namespace SelsaRo.U8.Framework
 			{				
 				sErrMsg = ex.Message;
 				return false;
+			}
+			finally
+			{
+				//nothing stays open; the temp file goes unless it is the script's last copy
+				sw?.Close();
+				swr?.Close();
+				if(File.Exists(temp) && File.Exists(FileName))
+				{
+					File.Delete(temp);
+				}
 			}
 		}
 
@@ -218,7 +231,7 @@ namespace SelsaRo.U8.Framework
 						return RetrieveBCP(Dir, ref PreSQL, out ExeSQL, out sErrMsg);
 					}
 
-					connText = strCnn.ToLower();
+					connText = strCnn;
 					if(!connText.EndsWith(";"))
 					{
 						connText+=";";
@@ -626,7 +639,7 @@ namespace SelsaRo.U8.Framework
 				propertyName = propertyName.ToLower();
 				int iStart = 0;
 				int iEnd = 0;
-				iStart = cnnStr.IndexOf(propertyName, 0);
+				iStart = cnnStr.ToLower().IndexOf(propertyName, 0);
 				if(iStart == -1)
 				{
 					PropertyVal = "";
@@ -737,8 +750,9 @@ namespace SelsaRo.U8.Framework
 
 		private void ReplaceTableName(ref string strSql, string tableName, string tempTableName)
 		{
-			Regex reg = new Regex(tableName, RegexOptions.IgnoreCase);
-			strSql = reg.Replace(strSql, tempTableName);
+			//the whole name, taken literally
+			Regex reg = new Regex(Regex.Escape(tableName) + @"(?!\w)", RegexOptions.IgnoreCase);
+			strSql = reg.Replace(strSql, tempTableName.Replace("$", "$$"));
 		}
 
 #endregion

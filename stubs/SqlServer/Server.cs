@@ -1,5 +1,6 @@
 // Stand-in for SQL Server, which cannot run here: speaks TDS 7.4 without encryption on 127.0.0.1:PORT,
-// accepts any login and holds its tables in memory (Session.cs carries out the statements).
+// takes each user name's first login as its account (later logins, bcp's too, must give the same password)
+// and holds its tables in memory (Session.cs carries out the statements).
 // Start: dotnet run --project stubs/SqlServer -- PORT [SCRIPT]
 using System;
 using System.Collections.Generic;
@@ -20,6 +21,10 @@ namespace SqlServerStandIn
 		/// The databases, shared by all connections; names are case-insensitive.
 		/// </summary>
 		internal readonly Dictionary<string, Database> Databases = new Dictionary<string, Database>(StringComparer.OrdinalIgnoreCase);
+		/// <summary>
+		/// The password of each user name, set by its first login.
+		/// </summary>
+		private readonly Dictionary<string, string> m_logins = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
 		public Server(int port)
 		{
@@ -102,6 +107,10 @@ namespace SqlServerStandIn
 							//PRELOGIN: VERSION and ENCRYPTION (not supported)
 							w.Write(new byte[] { 0x00, 0, 11, 0, 6, 0x01, 0, 17, 0, 1, 0xFF, 16, 0, 0, 0, 0, 0, 0x02 });
 						}
+						else if(header[0] == 0x10 && !Login(payload))
+						{
+							Error(w, "Login failed.");
+						}
 						else if(header[0] == 0x10)
 						{
 							int offset = BitConverter.ToUInt16(payload, 68);
@@ -146,6 +155,32 @@ namespace SqlServerStandIn
 				{
 				}
 			}
+		}
+
+		/// <summary>
+		/// True when the password is the one that the user name's first login gave.
+		/// </summary>
+		internal bool Login(string user, string password)
+		{
+			lock(m_logins)
+			{
+				m_logins.TryAdd(user, password);
+				return m_logins[user] == password;
+			}
+		}
+
+		/// <summary>
+		/// LOGIN7's user and password; each byte of the password was nibble-swapped and XORed with 0xA5.
+		/// </summary>
+		private bool Login(byte[] payload)
+		{
+			byte[] password = new byte[BitConverter.ToUInt16(payload, 46) * 2];
+			for(int i = 0; i < password.Length; i++)
+			{
+				int b = payload[BitConverter.ToUInt16(payload, 44) + i] ^ 0xA5;
+				password[i] = (byte)(b << 4 | b >> 4);
+			}
+			return Login(Encoding.Unicode.GetString(payload, BitConverter.ToUInt16(payload, 40), BitConverter.ToUInt16(payload, 42) * 2), Encoding.Unicode.GetString(password));
 		}
 
 		private static byte[] Read(Stream stream, int count)

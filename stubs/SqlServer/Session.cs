@@ -154,7 +154,9 @@ namespace SqlServerStandIn
 				{
 					do
 					{
-						size.Add(int.Parse(Next().Text));
+						//(max) is kept as -1, as the catalog gives it
+						string n = Next().Text;
+						size.Add(n.ToLower() == "max" ? -1 : int.Parse(n));
 					}
 					while(Accept(","));
 					Expect(")");
@@ -346,7 +348,7 @@ namespace SqlServerStandIn
 		}
 
 		/// <summary>
-		/// bcp "db.dbo.t" out "file" -t "FT" -w -r "RT" …: the rows in UTF-16LE without a byte-order mark.
+		/// bcp "db.dbo.t" out "file" -t "FT" -w -r "RT" … -U "user" -P"password": the rows in UTF-16LE without a byte-order mark.
 		/// </summary>
 		private int Bcp(Tok t, string command)
 		{
@@ -359,7 +361,8 @@ namespace SqlServerStandIn
 			Table table = Find(new[] { parts.Length > 1 ? parts[0] : m_db, parts[parts.Length - 1] });
 			string field = "\t";
 			string row = "\n";
-			for(int i = 4; i < args.Count - 1; i++)
+			string user = "", password = "";
+			for(int i = 4; i < args.Count; i++)
 			{
 				if(args[i] == "-t")
 				{
@@ -369,6 +372,19 @@ namespace SqlServerStandIn
 				{
 					row = args[++i];
 				}
+				else if(args[i] == "-U")
+				{
+					user = args[++i];
+				}
+				else if(args[i].StartsWith("-P"))
+				{
+					password = args[i].Length > 2 ? args[i].Substring(2) : args[++i];
+				}
+			}
+			//bcp logs in on its own
+			if(!m_server.Login(user, password))
+			{
+				throw new Exception("Login failed for user '" + user + "'.");
 			}
 			StringBuilder sb = new StringBuilder();
 			foreach(string[] r in table.Rows)

@@ -27,7 +27,7 @@ namespace BackEnd.Tests
 		public static ADODB.Connection Connection(string db)
 		{
 			return new ADODB.Connection { ConnectionString = "Provider=SQLOLEDB.1;Use Procedure for Prepare=1;Auto Translate=True;Data Source=127.0.0.1," + Server.Port
-				+ ";Initial Catalog=" + db + ";User ID=sa;Password=pw;Use Encryption for Data=False;Tag with column collation when possible=False" };
+				+ ";Initial Catalog=" + db + ";User ID=sa;Password=Pw;Use Encryption for Data=False;Tag with column collation when possible=False" };
 		}
 
 		public static DAO Open(string db)
@@ -68,13 +68,14 @@ namespace BackEnd.Tests
 			DAO dao = Open("J4");
 			string sql, sErrMsg;
 			Assert.True(dao.Execute("CREATE TABLE [GL_account] ([id] int IDENTITY(1,1) NOT NULL, [ccode] nvarchar(20) NOT NULL, [cname] varchar(40) NULL,"
-				+ " [md] decimal(19,4) CONSTRAINT DF_md DEFAULT ((0)), [dt] datetime DEFAULT (getdate()))", out sErrMsg), sErrMsg);
+				+ " [md] decimal(19,4) CONSTRAINT DF_md DEFAULT ((0)), [dt] datetime DEFAULT (getdate()),"
+				+ " [memo] nvarchar(max) NULL, [note] varchar(max) NULL, [pic] varbinary(max) NULL)", out sErrMsg), sErrMsg);
 			Assert.True(dao.GetCreateTableSql("GL_account", out sql, out sErrMsg), sErrMsg);
 			string[] lines = sql.Split('\n');
 			Assert.Equal(new[] { "CREATE TABLE [GL_account]", "(", "    [id] [int] IDENTITY(1,1) NOT NULL,", "    [ccode] nvarchar (20) NOT NULL,",
 				"    [cname] varchar (40) NULL,", "    [md] decimal(19,4) CONSTRAINT DF_md DEFAULT ((0)) NULL," }, lines[..6]);
 			Assert.Matches(@"^    \[dt\] \[datetime\] CONSTRAINT DF__GL_account__dt__\w{8} DEFAULT \(getdate\(\)\) NULL,$", lines[6]);
-			Assert.Equal(new[] { "", ")", "" }, lines[7..]);
+			Assert.Equal(new[] { "    [memo] nvarchar (max) NULL,", "    [note] varchar (max) NULL,", "    [pic] varbinary (max) NULL,", "", ")", "" }, lines[7..]);
 
 			Assert.True(dao.UseDataBase("J4copy", out sErrMsg), sErrMsg);
 			Assert.True(dao.Execute(sql, out sErrMsg), sErrMsg);

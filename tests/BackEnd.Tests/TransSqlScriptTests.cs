@@ -104,11 +104,11 @@ namespace BackEnd.Tests
 			string sErrMsg, ExeSQL, sql;
 			Assert.True(dao.Execute("CREATE TABLE T3 ([id] int IDENTITY(1,1) NOT NULL, [name] nvarchar(20) NULL, [qty] int CONSTRAINT DF_qty DEFAULT ((5)) NOT NULL)", out sErrMsg), sErrMsg);
 			string dir = Directory.CreateTempSubdirectory().FullName;
-			string piece = "<Strategy RunType='BCP' Table='T3' FileName='T3.dat' Condition='if 1=1'></Strategy>\ninsert into T3 (name) values (N'现金'), (NULL)";
+			string piece = "<Strategy RunType='BCP' Table='T3' FileName='T3.dat' Condition='if 1=1'></Strategy>\ninsert into T3 (name) values (N'现金 T3a'), (NULL)";
 			Assert.True(new TransSqlScript().GenerateBCP(DaoTests.Connection("J3"), dir, ref piece, out ExeSQL, out sErrMsg), sErrMsg);
 
 			Assert.Equal("if 1=1\nBULK INSERT T3 FROM '" + dir + "\\T3.dat'" + With + "KEEPIDENTITY,KEEPNULLS, TABLOCK) ", ExeSQL);
-			Assert.Equal("1|@|@|@|现金|@|@|@|5|$|$|$|2|@|@|@||@|@|@|5|$|$|$|", File.ReadAllText(Path.Combine(dir, "T3.dat"), new UnicodeEncoding(false, false)));
+			Assert.Equal("1|@|@|@|现金 T3a|@|@|@|5|$|$|$|2|@|@|@||@|@|@|5|$|$|$|", File.ReadAllText(Path.Combine(dir, "T3.dat"), new UnicodeEncoding(false, false)));
 			DAO tempdb = DaoTests.Open("tempdb");
 			Assert.True(tempdb.GetCreateTableSql("T3", out sql, out sErrMsg), sErrMsg);
 			Assert.Equal("CREATE TABLE [T3]\n(\n\n)\n", sql);
