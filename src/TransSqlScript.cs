@@ -675,11 +675,11 @@ namespace SelsaRo.U8.Framework
 			{
 				StringBuilder sb = new StringBuilder();
 				sb.Append("master..xp_cmdshell 'bcp ");
-				sb.Append(QuoteCmdArg("tempdb" + ".dbo." + TableName).Replace("'", "''"));
+				sb.Append(QuoteCmdArg("tempdb.dbo." + TableName).Replace("'", "''"));
 				sb.Append(" out ");
 				sb.Append(QuoteCmdArg(CombinePath(m_FileDir, FileName)).Replace("'", "''"));
-				sb.Append(" -t \"|@|@|@|\"");
-				sb.Append(" -w -r \"|$|$|$|\" -q");
+				sb.Append(" -t " + DOUBLEQUOT + FIELDTERMINATOR + DOUBLEQUOT);
+				sb.Append(" -w -r " + DOUBLEQUOT + ROWTERMINATOR + DOUBLEQUOT + " -q");
 				sb.Append(" -U " + QuoteCmdArg(m_UserId).Replace("'", "''"));
 				sb.Append(" -P" + QuoteCmdArg(m_Password).Replace("'", "''"));
 				sb.Append("'");
@@ -708,14 +708,14 @@ namespace SelsaRo.U8.Framework
 				sb.Append(" FROM '");
 				sb.Append(CombinePath(m_FileDir, dataFileName).Replace("'", "''"));
 				sb.Append("' WITH (MAXERRORS = 1, DATAFILETYPE = 'widechar',");
-				sb.Append(" FIELDTERMINATOR = '|@|@|@|',");
+				sb.Append(" FIELDTERMINATOR = '" + FIELDTERMINATOR + "',");
 				if(KeepIdentity)
 				{
-					sb.Append(" ROWTERMINATOR ='|$|$|$|', KEEPIDENTITY,KEEPNULLS, TABLOCK) ");
+					sb.Append(" ROWTERMINATOR ='" + ROWTERMINATOR + "', KEEPIDENTITY,KEEPNULLS, TABLOCK) ");
 				}
 				else
 				{
-					sb.Append(" ROWTERMINATOR ='|$|$|$|', KEEPNULLS, TABLOCK) ");
+					sb.Append(" ROWTERMINATOR ='" + ROWTERMINATOR + "', KEEPNULLS, TABLOCK) ");
 				}
 				bcpStr = sb.ToString();
 			}
