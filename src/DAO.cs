@@ -169,7 +169,6 @@ namespace SelsaRo.U8.Framework
 				cmd.Connection = m_cnn;
 				cmd.CommandText = strSql;
 				cmd.ExecuteNonQuery();
-				cmd = null;
 				bSuccess = true;
 				sErrMsg = "";
 			}
@@ -307,8 +306,6 @@ namespace SelsaRo.U8.Framework
 
                 Rst.Close();
                 RstDefault.Close();
-                Rst = null;
-                RstDefault = null;
                 #endregion
 
                 return true;

@@ -221,7 +221,7 @@ namespace SelsaRo.U8.Framework
 					throw new Exception("have not element of Strategy");
 				}
 
-				string runType = (e.Attributes.GetNamedItem("RunType").Value).ToLower();
+				string runType = e.Attributes.GetNamedItem("RunType").Value.ToLower();
 				string fileName;
 				bool keepIdentity;
 				if(runType == "bcp")
@@ -257,14 +257,14 @@ namespace SelsaRo.U8.Framework
 						return false;
 					}
 
-					tableName = (doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("Table").Value).ToString();
+					tableName = doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("Table").Value;
 					tempTableName = "tempdb.." + tableName;
 
-					fileName = (doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("FileName").Value).ToString();
+					fileName = doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("FileName").Value;
 					keepIdentity = true;
 					if(doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("KeepIdentity") != null)
 					{
-						connText = (doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("KeepIdentity").Value).ToString();
+						connText = doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("KeepIdentity").Value;
 						if(connText.ToLower() == "false")
 						{
 							keepIdentity = false;
@@ -326,7 +326,7 @@ namespace SelsaRo.U8.Framework
 
 					if(doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("Condition") != null)
 					{
-						connText = (doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("Condition").Value).ToString();
+						connText = doc.SelectSingleNode("Strategy").Attributes.GetNamedItem("Condition").Value;
 						if(connText.Trim() != "")
 						{
 							ExeSQL = connText + "\n" + ExeSQL;
@@ -394,7 +394,7 @@ namespace SelsaRo.U8.Framework
 			string ver = "";
 			if(nd1 != null)
 			{
-				ver = nd1.Value.ToString().ToLower().Trim();
+				ver = nd1.Value.ToLower().Trim();
 			}
 
 			if(ver == "")
@@ -481,19 +481,19 @@ namespace SelsaRo.U8.Framework
 					throw new Exception("have not element of Strategy");
 				}
 
-				string runType = (e.Attributes.GetNamedItem("RunType").Value).ToLower();
+				string runType = e.Attributes.GetNamedItem("RunType").Value.ToLower();
 				string fileName;
 				string tableName;
 				bool keepIdentity;
 				if(runType == "bcp")
 				{
-					fileName = (e.Attributes.GetNamedItem("FileName").Value).ToString();
+					fileName = e.Attributes.GetNamedItem("FileName").Value;
 					if(fileName.Length == 0)
 					{
 						throw new Exception("the attribute of FileName is null.");
                 	}
 
-					tableName = (e.Attributes.GetNamedItem("Table").Value).ToString();
+					tableName = e.Attributes.GetNamedItem("Table").Value;
 					if(tableName.Length == 0)
 					{
 						throw new Exception("the attribute of Table is null.");
@@ -501,7 +501,7 @@ namespace SelsaRo.U8.Framework
 					keepIdentity = true;
 					if(e.Attributes.GetNamedItem("KeepIdentity") != null)
 					{
-						connText = (e.Attributes.GetNamedItem("KeepIdentity").Value).ToString();
+						connText = e.Attributes.GetNamedItem("KeepIdentity").Value;
 						if(connText.ToLower() == "false")
 						{
 							keepIdentity = false;
@@ -527,7 +527,7 @@ namespace SelsaRo.U8.Framework
 
 					if(e.Attributes.GetNamedItem("Condition") != null)
 					{
-						connText = (e.Attributes.GetNamedItem("Condition").Value).ToString();
+						connText = e.Attributes.GetNamedItem("Condition").Value;
 						if(connText.Trim() != "")
 						{
 							ExeSQL = connText + "\n" + ExeSQL;
