@@ -84,8 +84,8 @@ namespace SelsaRo.U8.Framework
 		{
 			sErrMsg = "";
 			string temp = "";
-			StreamWriter swr = null;
-			StreamReader sw = null;
+			StreamWriter writer = null;
+			StreamReader reader = null;
 
 			try
 			{
@@ -103,46 +103,46 @@ namespace SelsaRo.U8.Framework
 					File.Delete(temp);
 				}
 					
-				swr = new StreamWriter(temp, true, System.Text.Encoding.GetEncoding("GB2312"));
-				sw = new StreamReader(FileName, System.Text.Encoding.GetEncoding("GB2312"));
+				writer = new StreamWriter(temp, true, System.Text.Encoding.GetEncoding("GB2312"));
+				reader = new StreamReader(FileName, System.Text.Encoding.GetEncoding("GB2312"));
 
 				int iTableName;
 				int iFileName;
 
 				string tableName;
-				string fileName = " FileName='' ";
+				string fileNameFlag = " FileName='' ";
 				string tblNameFlag = " Table='";
-				string delLine;
+				string restOfLine;
 
-				string t_name = "";
-				while((t_name = sw.ReadLine()) != null)
+				string line = "";
+				while((line = reader.ReadLine()) != null)
 				{
-					if(t_name.Trim().StartsWith("<Strategy "))
+					if(line.Trim().StartsWith("<Strategy "))
 					{
 
-						iFileName = t_name.IndexOf(fileName);
-						iTableName = t_name.IndexOf(tblNameFlag);
+						iFileName = line.IndexOf(fileNameFlag);
+						iTableName = line.IndexOf(tblNameFlag);
 						if(iFileName == -1 || iTableName == -1)
 						{
-							swr.WriteLine(t_name);
+							writer.WriteLine(line);
 							continue;
 						}
 
 						iTableName = iTableName + tblNameFlag.Length;
-						tableName = t_name.Substring(iTableName, t_name.IndexOf("'", iTableName) - iTableName);
-						delLine = t_name.Substring(
-							iFileName + fileName.Length);
-						t_name = t_name.Substring(0, iFileName) + 
-							" FileName='" + tableName + GetGUID() + ".dat' " + delLine;
-						swr.WriteLine(t_name);
+						tableName = line.Substring(iTableName, line.IndexOf("'", iTableName) - iTableName);
+						restOfLine = line.Substring(
+							iFileName + fileNameFlag.Length);
+						line = line.Substring(0, iFileName) + 
+							" FileName='" + tableName + GetGUID() + ".dat' " + restOfLine;
+						writer.WriteLine(line);
 					}
 					else
 					{
-						swr.WriteLine(t_name);
+						writer.WriteLine(line);
 					}
 				}
-				sw.Close();
-				swr.Close();
+				reader.Close();
+				writer.Close();
 
 				File.Delete(FileName);
 				File.Copy(temp, FileName);
@@ -162,8 +162,8 @@ namespace SelsaRo.U8.Framework
 			finally
 			{
 				//nothing stays open; the temp file goes unless it is the script's last copy
-				sw?.Close();
-				swr?.Close();
+				reader?.Close();
+				writer?.Close();
 				if(File.Exists(temp) && File.Exists(FileName))
 				{
 					File.Delete(temp);
@@ -390,11 +390,11 @@ namespace SelsaRo.U8.Framework
 		#region 全局函数
 		private bool VersionMatch(XmlNode nd, string runType)
 		{
-			XmlNode nd1 = nd.Attributes.GetNamedItem("Ver");
+			XmlNode verAttr = nd.Attributes.GetNamedItem("Ver");
 			string ver = "";
-			if(nd1 != null)
+			if(verAttr != null)
 			{
-				ver = nd1.Value.ToLower().Trim();
+				ver = verAttr.Value.ToLower().Trim();
 			}
 
 			if(ver == "")
@@ -456,7 +456,7 @@ namespace SelsaRo.U8.Framework
 			ExeSQL = "";
 
 			string inpSQL = PreSQL;
-			string connText = "";
+			string attrValue = "";
 
 			try
 			{
@@ -501,8 +501,8 @@ namespace SelsaRo.U8.Framework
 					keepIdentity = true;
 					if(e.Attributes.GetNamedItem("KeepIdentity") != null)
 					{
-						connText = e.Attributes.GetNamedItem("KeepIdentity").Value;
-						if(connText.ToLower() == "false")
+						attrValue = e.Attributes.GetNamedItem("KeepIdentity").Value;
+						if(attrValue.ToLower() == "false")
 						{
 							keepIdentity = false;
 						}
@@ -527,10 +527,10 @@ namespace SelsaRo.U8.Framework
 
 					if(e.Attributes.GetNamedItem("Condition") != null)
 					{
-						connText = e.Attributes.GetNamedItem("Condition").Value;
-						if(connText.Trim() != "")
+						attrValue = e.Attributes.GetNamedItem("Condition").Value;
+						if(attrValue.Trim() != "")
 						{
-							ExeSQL = connText + "\n" + ExeSQL;
+							ExeSQL = attrValue + "\n" + ExeSQL;
 						}
 					}
 				}
