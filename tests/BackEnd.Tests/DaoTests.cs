@@ -42,13 +42,13 @@ namespace BackEnd.Tests
 		[Fact]
 		public void ConnectionRunsSqlSwitchesAndCloses()
 		{
-			DAO dao = Open("J5");
+			DAO dao = Open("Work");
 			string sErrMsg;
-			Assert.Equal("J5", dao.Database);
+			Assert.Equal("Work", dao.Database);
 			Assert.True(dao.Execute("create table [t] ([a] int)\ninsert into t values (1)", out sErrMsg), sErrMsg);
 			Assert.True(dao.UseDataBase("tempdb", out sErrMsg), sErrMsg);
 			Assert.Equal("tempdb", dao.Database);
-			Assert.True(dao.Execute("insert into J5..t values (2)", out sErrMsg), sErrMsg);
+			Assert.True(dao.Execute("insert into Work..t values (2)", out sErrMsg), sErrMsg);
 			Assert.False(dao.Execute("insert into t values (3)", out sErrMsg));
 			Assert.Equal("Invalid object name 't'. (ExeSql=insert into t values (3))", sErrMsg);
 			Assert.False(dao.Execute(" ", out sErrMsg));
@@ -65,7 +65,7 @@ namespace BackEnd.Tests
 		[Fact]
 		public void CreateTableSqlIsScriptedAndRunsAgain()
 		{
-			DAO dao = Open("J4");
+			DAO dao = Open("Ledger");
 			string sql, sErrMsg;
 			Assert.True(dao.Execute("CREATE TABLE [GL_account] ([id] int IDENTITY(1,1) NOT NULL, [ccode] nvarchar(20) NOT NULL, [cname] varchar(40) NULL,"
 				+ " [md] decimal(19,4) CONSTRAINT DF_md DEFAULT ((0)), [dt] datetime DEFAULT (getdate()),"
@@ -77,7 +77,7 @@ namespace BackEnd.Tests
 			Assert.Matches(@"^    \[dt\] \[datetime\] CONSTRAINT DF__GL_account__dt__\w{8} DEFAULT \(getdate\(\)\) NULL,$", lines[6]);
 			Assert.Equal(new[] { "    [memo] nvarchar (max) NULL,", "    [note] varchar (max) NULL,", "    [pic] varbinary (max) NULL,", "", ")", "" }, lines[7..]);
 
-			Assert.True(dao.UseDataBase("J4copy", out sErrMsg), sErrMsg);
+			Assert.True(dao.UseDataBase("LedgerCopy", out sErrMsg), sErrMsg);
 			Assert.True(dao.Execute(sql, out sErrMsg), sErrMsg);
 
 			Assert.True(dao.GetCreateTableSql("none", out sql, out sErrMsg), sErrMsg);

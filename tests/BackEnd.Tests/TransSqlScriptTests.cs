@@ -100,12 +100,12 @@ namespace BackEnd.Tests
 		[Fact]
 		public void GenerateBcpExportsThroughTempdb()
 		{
-			DAO dao = DaoTests.Open("J3");
+			DAO dao = DaoTests.Open("Source");
 			string sErrMsg, ExeSQL, sql;
 			Assert.True(dao.Execute("CREATE TABLE T3 ([id] int IDENTITY(1,1) NOT NULL, [name] nvarchar(20) NULL, [qty] int CONSTRAINT DF_qty DEFAULT ((5)) NOT NULL)", out sErrMsg), sErrMsg);
 			string dir = Directory.CreateTempSubdirectory().FullName;
 			string piece = "<Strategy RunType='BCP' Table='T3' FileName='T3.dat' Condition='if 1=1'></Strategy>\ninsert into T3 (name) values (N'现金 T3a'), (NULL)";
-			Assert.True(new TransSqlScript().GenerateBCP(DaoTests.Connection("J3"), dir, ref piece, out ExeSQL, out sErrMsg), sErrMsg);
+			Assert.True(new TransSqlScript().GenerateBCP(DaoTests.Connection("Source"), dir, ref piece, out ExeSQL, out sErrMsg), sErrMsg);
 
 			Assert.Equal("if 1=1\nBULK INSERT T3 FROM '" + dir + "\\T3.dat'" + With + "KEEPIDENTITY,KEEPNULLS, TABLOCK) ", ExeSQL);
 			Assert.Equal("1|@|@|@|现金 T3a|@|@|@|5|$|$|$|2|@|@|@||@|@|@|5|$|$|$|", File.ReadAllText(Path.Combine(dir, "T3.dat"), new UnicodeEncoding(false, false)));
@@ -114,7 +114,7 @@ namespace BackEnd.Tests
 			Assert.Equal("CREATE TABLE [T3]\n(\n\n)\n", sql);
 
 			piece = "<Strategy RunType='BCP' Table='none' FileName='none.dat'></Strategy>\ninsert into none values (1)";
-			Assert.False(new TransSqlScript().GenerateBCP(DaoTests.Connection("J3"), dir, ref piece, out ExeSQL, out sErrMsg));
+			Assert.False(new TransSqlScript().GenerateBCP(DaoTests.Connection("Source"), dir, ref piece, out ExeSQL, out sErrMsg));
 			Assert.StartsWith("Incorrect syntax near ')': table 'none' has no columns. (ExeSql=CREATE TABLE [none]", sErrMsg);
 			Assert.True(tempdb.GetCreateTableSql("none", out sql, out sErrMsg), sErrMsg);
 			Assert.Equal("CREATE TABLE [none]\n(\n\n)\n", sql);
