@@ -490,11 +490,12 @@ namespace SelsaRo.U8.Framework
 			sb.Append(str);
 			sb.Append(" (");
 			// A length of 0 is replaced with 50 so the DDL is still valid. -1 is (max).
-			if(Convert.ToInt32(Rst.Fields["Length"].Value.ToString()) == 0)
+			int length = Convert.ToInt32(Rst.Fields["Length"].Value.ToString());
+			if(length == 0)
 			{
 				sb.Append("50");
 			}
-			else if(Convert.ToInt32(Rst.Fields["Length"].Value.ToString()) == -1)
+			else if(length == -1)
 			{
 				sb.Append("max");
 			}
